@@ -1,0 +1,9 @@
+namespace AutoScan.BarcodeScanningCommon.Enums
+{
+    public enum AutoProcessMultiDecodeType
+    {
+        None,
+        Duplicate,
+        Alias
+    }
+}

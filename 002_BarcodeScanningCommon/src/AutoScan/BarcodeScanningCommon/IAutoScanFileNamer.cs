@@ -1,0 +1,6 @@
+namespace AutoScan.BarcodeScanningCommon
+{
+    public interface IAutoScanFileNamer
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace AutoScan.BarcodeScanningCommon
+{
+    public interface IAutoscanBackgroundRecogniser
+    {
+        IEnumerable<ToBeDecodedFile> ReadyToScan();
+        BarcodeDecodeResponse DecodeFile(ToBeDecodedFile toScanfile);
+        void MoveCompletedImages();
+        void MoveFailed();
+        void MoveUnprocessed();
+        void CleanUp();
+    }
+}
