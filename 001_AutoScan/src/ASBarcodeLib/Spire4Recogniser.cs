@@ -90,9 +90,8 @@ namespace ASBarcodeLib {
       // becomes the extension, for example "12.7".
       var filename = Path.Combine(tempFolder, string.Format("{0}.{1}", fileId, (SuportedFileExtns)extnId));
       int docHeight = 0;
-      // The region arguments are passed in the order top, left, width, height, but Decode takes
-      // left, top. pageNo goes only into the result-file name, and the page decoded is always 0.
-      LastDecodeResult = Decode(filename, top, left, width, height, ref docHeight, barcodeTypes, pageNo, 0, false);
+      // pageNo goes only into the result-file name, and the page decoded is always 0.
+      LastDecodeResult = Decode(filename, left, top, width, height, ref docHeight, barcodeTypes, pageNo, 0, false);
       // result.txt is overwritten on every call, so it holds only the latest result.
       File.WriteAllText(Path.Combine(tempFolder, "result.txt"), LastDecodeResult);
       return LastDecodeResult;
@@ -127,9 +126,8 @@ namespace ASBarcodeLib {
           if (barcodes==null || barcodes.Count == 0) {
             response = Fail(ResponseCodes.NoBarcodesFound, "No barcodes recognized in '" + filename + "'");
           } else {
-            // Each dictionary entry formats as "[Type, System.String[]]", so the lines name the
-            // types found, not the decoded values.
-            var rs = string.Join("\r\n", barcodes);
+            // One line per type: "Type=code,code".
+            var rs = string.Join("\r\n", barcodes.Select(b => b.Key + "=" + string.Join(",", b.Value)));
             response = OK(rs);
           }
         } catch (Exception ex) {

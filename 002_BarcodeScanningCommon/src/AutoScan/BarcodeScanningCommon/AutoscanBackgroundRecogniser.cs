@@ -83,6 +83,7 @@ namespace AutoScan.BarcodeScanningCommon
                 // SortedFilesToScan.
                 decodedResponse.FileName = toScanfile.File.FullName;
                 toScanfile.DecodedResponse = decodedResponse;
+                toScanfile.Status = FileStatus.ScanSuccess;
             }
             
             return decodedResponse;
@@ -429,6 +430,7 @@ namespace AutoScan.BarcodeScanningCommon
                 ScanResultText.WriteFailed(fileSystem, destinationResultFile, reason );
 
                 log.LogInformation($"{failed.File.FullName} moved to problems: {reason}");
+                failed.Status = FileStatus.Completed;
             }
             catch (Exception utpEx)
             {

@@ -7,6 +7,10 @@ using ASBarcodeLib;
 
 namespace AutoScan.Plugin.Spire4 {
   public class Spire4RecogniserFactory : IRecognizer {
+    // RecogniserLoader.GetRecogniser finds a recognizer by comparing it with its full type name.
+    public override bool Equals(object obj) => obj is string name ? name == GetType().FullName : base.Equals(obj);
+    public override int GetHashCode() => GetType().FullName.GetHashCode();
+
     public BarcodeDecodeResponse DecodeImage(string fileName, int pageNo, ImageRegion region, int rotationAngle, ulong BarcodeFlags) {
       return DecodeBarcodes(pageNo, region, rotationAngle, BarcodeFlags, fileName: fileName);
     }
