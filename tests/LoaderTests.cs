@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using ASBarcodeLib;
 using AutoScan.BarcodeScanningCommon;
@@ -7,6 +8,8 @@ namespace AutoScan.Tests
 {
     public class LoaderTests
     {
+        const string Spire4 = "AutoScan.Plugin.Spire4.Spire4RecogniserFactory";
+
         [Fact]
         public void TheLoadedRecogniserDecodesACode128Png()
         {
@@ -16,6 +19,29 @@ namespace AutoScan.Tests
 
             Assert.True(response.Ok, response.ErrorMessage);
             Assert.Equal(new[] { "INV-000123" }, response.BarcodeList.ToArray());
+        }
+
+        [Fact]
+        public void ARecogniserListedByNameIsHandedOutByThatName()
+        {
+            Assert.Contains(Spire4, RecogniserLoader.ListRecognizers());
+
+            Assert.Equal(Spire4, RecogniserLoader.GetRecogniser(recognizerName: Spire4)?.GetType().FullName);
+            Assert.Null(RecogniserLoader.GetRecogniser(recognizerName: "AutoScan.Plugin.None"));
+        }
+
+        [Fact]
+        public void APluginFileThatIsNoAssemblyShowsInTheErrors()
+        {
+            RecogniserLoader.ListRecognizers();
+            var folder = Pages.TempFolder();
+            File.WriteAllText(Path.Combine(folder, "Autoscan.Plugin.Broken.dll"), "not an assembly");
+
+            RecogniserLoader.RefreshPluginsAt(folder);
+
+            var error = Assert.Single(RecogniserLoader.ListRecognizerErrors());
+            Assert.StartsWith("Autoscan.Plugin.Broken: ", error);
+            Assert.Contains(Spire4, RecogniserLoader.ListRecognizers());
         }
     }
 }
