@@ -35,8 +35,9 @@ namespace AutoScan.Tests
             int height = 0;
 
             Assert.StartsWith("ERR: FileNotFound", Spire4Recogniser.Decode(Path.Combine(folder, "none.png"), 0, 0, 0, 0, ref height));
-            Assert.StartsWith("ERR: BarcodeException", Spire4Recogniser.Decode(blank, 0, 0, 0, 0, ref height));
-            var result = Spire4Recogniser.Decode(page, 0, 0, 0, 0, ref height, 0x10000000UL, 2, 0, true);
+            Assert.StartsWith("ERR: NoBarcodesFound", Spire4Recogniser.Decode(blank, 0, 0, 0, 0, ref height));
+            // Code39 finds nothing and gets no line.
+            var result = Spire4Recogniser.Decode(page, 0, 0, 0, 0, ref height, 0x50000000UL, 2, 0, true);
             Assert.Equal("OK : 0\r\nCode128=INV0001", result);
             Assert.Equal(result, File.ReadAllText(page + "-2.bc"));
         }
@@ -74,6 +75,10 @@ namespace AutoScan.Tests
             Assert.Equal(fromFile.BarcodeList.OrderBy(b => b), fromStream.BarcodeList.OrderBy(b => b));
             Assert.Equal(fromFile.HeightMM, fromStream.HeightMM);
             Assert.Equal(2, fromStream.BarcodeList.Count());
+            // The region is taken on the page trimmed to its bars, 202 by 240 pixels; its top half
+            // holds the first barcode.
+            var top = factory.DecodeImage(file, 0, new ImageRegion { Width = 202, Height = 120 }, 0, 0);
+            Assert.Equal(new[] { "INV0001" }, top.BarcodeList);
         }
 
         [Fact]
@@ -88,8 +93,10 @@ namespace AutoScan.Tests
                     g.FillRectangle(Brushes.Black, 50, 20, 60, 30);
                 }
 
+                File.Delete(@"e:\cropped.tif");
                 using (var trimmed = Spire4Recogniser.TrimEdges(page, 8))
                 {
+                    Assert.False(File.Exists(@"e:\cropped.tif"));
                     Assert.Equal(new Size(60, 30), trimmed.Size);
                     Assert.Equal(Color.Black.ToArgb(), trimmed.GetPixel(0, 0).ToArgb());
                 }

@@ -36,8 +36,6 @@ namespace Spire.Barcode
 
         private static string[] Read(Stream stream, BarcodeReader reader)
         {
-            // Callers hand on the same stream for each type, so the image is read from its start.
-            stream.Position = 0;
             reader.Options.TryHarder = true;
             using (var bitmap = new Bitmap(stream))
             {

@@ -176,7 +176,7 @@ namespace ASBarcodeLib {
       region.Width = Math.Abs(region.Width);
       region.Height = Math.Abs(region.Height);
       Dictionary<string, string[]> barcodes = null;
-      var scanImage = Image.FromStream(stream);
+      using var scanImage = Image.FromStream(stream);
       var frameCount = scanImage.GetFrameCount(FrameDimension.Page);
       // If pageNo is beyond the frame count, the method returns null and no scan or TIFF happens.
       if (frameCount > pageNo) {
@@ -201,11 +201,12 @@ namespace ASBarcodeLib {
           // gives 25.4 × 11 = 279 mm.
           height = Convert.ToInt32(25.4f * (image.Height / image.VerticalResolution));
           using (var memStream = new MemoryStream()) {
-            image.Save(memStream, ImageFormat.Bmp);
+            // The region is taken on the image as trimmed and turned above.
+            SelectRegion(image, memStream, region, false);
             barcodes = ScanForBarcodes(barcodeTypes, memStream);
           }
-          // The trimmed TIFF is saved only when a non-empty name is given. Because one key is
-          // added per type, a scan with no hits can still count as found.
+          // The trimmed TIFF is saved only when a non-empty name is given and a barcode was found;
+          // only types with hits get a key.
           if (barcodes.Count > 0 && !string.IsNullOrWhiteSpace(trimmedName)) {
             // The compression is chosen from the source format, not from the trimmed copy.
             EdgeTrimmer.SaveAsTiff(image, trimmedName, GetCompressionValue(scanImage.PixelFormat));
@@ -240,9 +241,9 @@ namespace ASBarcodeLib {
       if (region.Width == 0) {
         scanImage.Save(memStream, ImageFormat.Bmp);
       } else {
-        using (var croppedImage = new Bitmap(scanImage)) {
+        using (var wholeImage = new Bitmap(scanImage))
+        using (var croppedImage = CropBitmap(wholeImage, region)) {
           // CropBitmap returns a new bitmap, and that bitmap is what the region rule applies to.
-          CropBitmap(croppedImage, region);
           if (rotated)
             croppedImage.RotateFlip(RotateFlipType.Rotate90FlipNone);
           croppedImage.Save(memStream, ImageFormat.Bmp);
@@ -252,14 +253,16 @@ namespace ASBarcodeLib {
     static Dictionary<string, string[]> ScanForBarcodes(IEnumerable<BarCodeType> barcodeTypes, Stream bmp) {
       var barcodes = new Dictionary<string, string[]>();
       if (barcodeTypes == null) {
-        // The same stream is passed for each type without resetting its position.
+        // Each scan reads the same stream from its start.
+        bmp.Position = 0;
         var b = BarcodeScanner.Scan(bmp);
-        barcodes.Add("All", b);
+        if (b.Length > 0) barcodes.Add("All", b);
       } else
         foreach (var substrate in barcodeTypes) {
+          bmp.Position = 0;
           var b = BarcodeScanner.Scan(bmp, substrate, false);
           // Type names are used as keys, so each type is listed only once.
-          barcodes.Add(substrate.ToString(), b);
+          if (b.Length > 0) barcodes.Add(substrate.ToString(), b);
         }
       return barcodes;
     }
@@ -359,12 +362,6 @@ namespace ASBarcodeLib {
       using (var g = Graphics.FromImage(bitmap)) {
         g.DrawImage(source, new Rectangle(0, 0, bitmap.Width, bitmap.Height), cropRegion, GraphicsUnit.Pixel);
       }
-
-      var tiffEncoder = Array.Find(ImageCodecInfo.GetImageEncoders(), codec => codec.MimeType == "image/tiff");
-      var parms = new EncoderParameters(1);
-      parms.Param[0] = new EncoderParameter(Encoder.Compression, (long)EncoderValue.CompressionLZW);
-      // Every call writes a copy to this fixed path as well as returning the bitmap.
-      bitmap.Save(@"e:\cropped.tif", tiffEncoder, parms);
       return bitmap;
     }
   }

@@ -18,29 +18,28 @@ namespace AutoScan.Plugin.Spire4 {
       bool IsWhite(Color c) => ((c.R + c.G + c.B) / 3) < 250;
 
       // Find top edge by scanning each row
-      int top = FindEdge(threshold, y => GetRowPixels(source, y), IsWhite);
+      int top = FindEdge(threshold, source.Height, y => GetRowPixels(source, y), IsWhite);
 
       // Find bottom edge by scanning each row from the bottom up
-      int bottom = source.Height - FindEdge(threshold,
+      int bottom = source.Height - 1 - FindEdge(threshold, source.Height,
         y => GetRowPixels(source, source.Height - 1 - y), IsWhite);
 
       // Find left edge by scanning each column
-      int left = FindEdge(threshold, x => GetColumnPixels(source, x), IsWhite);
+      int left = FindEdge(threshold, source.Width, x => GetColumnPixels(source, x), IsWhite);
 
       // Find right edge by scanning each column from the right
-      int right = source.Width - FindEdge(threshold,
+      int right = source.Width - 1 - FindEdge(threshold, source.Width,
         x => GetColumnPixels(source, source.Width - 1 - x), IsWhite);
 
       return (top, bottom, left, right);
     }
 
     // Generic function to find something by iterating until the threshold is exceeded
-    private static int FindEdge(int threshold, Func<int, Color[]> getPixels, Func<Color, bool> isOnPixel) {
-      // Nothing limits position. If no row or column passes the threshold, reading runs past the
-      // image and GetPixel throws.
+    private static int FindEdge(int threshold, int count, Func<int, Color[]> getPixels, Func<Color, bool> isOnPixel) {
+      // If no row or column passes the threshold, 0 is returned and the image is kept whole.
       int position = 0;
 
-      while (true) {
+      while (position < count) {
         Color[] pixels = getPixels(position);
         // Counts all dark pixels in the line, not a consecutive run as in TrimEdges.
         int matchingPixels = pixels.Count(isOnPixel);
@@ -51,6 +50,7 @@ namespace AutoScan.Plugin.Spire4 {
 
         position++;
       }
+      return 0;
     }
 
     // Retrieves the pixels from the row, from left to right
