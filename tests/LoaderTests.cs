@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using ASBarcodeLib;
 using AutoScan.BarcodeScanningCommon;
 using Xunit;
@@ -31,17 +34,20 @@ namespace AutoScan.Tests
         }
 
         [Fact]
-        public void APluginFileThatIsNoAssemblyShowsInTheErrors()
+        public void APluginFileThatIsNoAssemblyShowsInTheErrorsAndTheNextPluginIsHandedOut()
         {
-            RecogniserLoader.ListRecognizers();
+            // Start from an empty loader, so that the failed plug-in is the first one recorded.
+            typeof(RecogniserLoader).GetProperty("Recognizers", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new List<PluginInformation>());
             var folder = Pages.TempFolder();
             File.WriteAllText(Path.Combine(folder, "Autoscan.Plugin.Broken.dll"), "not an assembly");
 
             RecogniserLoader.RefreshPluginsAt(folder);
+            RecogniserLoader.RefreshPluginsAt(AppDomain.CurrentDomain.BaseDirectory);
 
             var error = Assert.Single(RecogniserLoader.ListRecognizerErrors());
             Assert.StartsWith("Autoscan.Plugin.Broken: ", error);
-            Assert.Contains(Spire4, RecogniserLoader.ListRecognizers());
+            Assert.Equal(Spire4, RecogniserLoader.GetRecogniser()?.GetType().FullName);
         }
     }
 }

@@ -120,15 +120,15 @@ namespace ASBarcodeLib
             if (!String.IsNullOrEmpty(pluginName)) plugins = Recognizers.Where(r => r.PluginName == pluginName);
             else plugins = Recognizers;
 
-            // With no recognizer name this picks the first recognizer of the first matching
-            // plugin, in load order.
-            if (String.IsNullOrEmpty(recognizerName)) return plugins.FirstOrDefault()?.Recognizers.FirstOrDefault();
+            // With no recognizer name this picks the first recognizer of the matching plugins, in
+            // load order.
+            if (String.IsNullOrEmpty(recognizerName)) return plugins.SelectMany(r => r.Recognizers).FirstOrDefault();
 
             // A name without a dot is given the plugin namespace prefix, so "Code39" becomes
             // "AutoScan.Plugin.Code39".
             if (!recognizerName.Contains(".")) recognizerName = "AutoScan.Plugin." + recognizerName;
-            // The match relies on the recognizer's Equals accepting a string name.
-            return plugins.SelectMany(r => r.Recognizers).FirstOrDefault(p => p.Equals(recognizerName));
+            // The match is on the recognizer's full type name, as ListRecognizers lists it.
+            return plugins.SelectMany(r => r.Recognizers).FirstOrDefault(p => p.GetType().FullName == recognizerName);
         }
     }
 }

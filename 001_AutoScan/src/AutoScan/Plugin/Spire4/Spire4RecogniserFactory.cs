@@ -7,10 +7,6 @@ using ASBarcodeLib;
 
 namespace AutoScan.Plugin.Spire4 {
   public class Spire4RecogniserFactory : IRecognizer {
-    // RecogniserLoader.GetRecogniser finds a recognizer by comparing it with its full type name.
-    public override bool Equals(object obj) => obj is string name ? name == GetType().FullName : base.Equals(obj);
-    public override int GetHashCode() => GetType().FullName.GetHashCode();
-
     public BarcodeDecodeResponse DecodeImage(string fileName, int pageNo, ImageRegion region, int rotationAngle, ulong BarcodeFlags) {
       return DecodeBarcodes(pageNo, region, rotationAngle, BarcodeFlags, fileName: fileName);
     }
@@ -45,7 +41,7 @@ namespace AutoScan.Plugin.Spire4 {
     }
     static BarcodeDecodeResponse DecodedResult(bool rotated, System.Collections.Generic.Dictionary<string, string[]> decodes) {
       var result = new BarcodeDecodeResponse();
-      // Ok is true when any type key exists, even if its array holds no values.
+      // Ok is true when any type key exists; only types that found a barcode have one.
       result.Ok = (decodes != null && decodes.Any());
       result.Barcodes = decodes;
       // Any non-rotated angle, including 180, is reported as 0.
