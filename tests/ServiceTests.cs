@@ -112,6 +112,36 @@ namespace AutoScan.Tests
         }
 
         [Fact]
+        public void ANameTakenInDecodedLeavesTheScanInPlaceAndTheNextPageIsStillFiled()
+        {
+            var service = Service();
+            var taken = NameFor(Scan("taken.png", "INV0001"), "INV0001");
+            File.WriteAllText(Path.Combine(Decoded, taken), "earlier");
+            var next = NameFor(Scan("next.png", "INV0002"), "INV0002");
+
+            Pass(service);
+
+            Assert.Equal(new[] { next, taken }.OrderBy(n => n), Files(Decoded));
+            Assert.Equal("earlier", File.ReadAllText(Path.Combine(Decoded, taken)));
+            Assert.Contains("taken.png", Files(LowLevel));
+            Assert.Equal(1, log.Errors);
+        }
+
+        [Fact]
+        public void ACopyNameTakenInDecodedKeepsTheScanWhenAutoDuplicateIsOn()
+        {
+            var service = Service(autoDuplicate: "Y");
+            var scan = Scan("page.png", "INV0001", "DOC12345");
+            File.WriteAllText(Path.Combine(Decoded, NameFor(scan, "INV0001")), "earlier");
+            File.WriteAllText(Path.Combine(Decoded, NameFor(scan, "DOC12345")), "earlier");
+
+            Pass(service);
+
+            Assert.True(File.Exists(scan));
+            Assert.Equal(1, log.Errors);
+        }
+
+        [Fact]
         public void SeveralBarcodesGiveOneImageAndAnAliasForEachOtherWhenAliasIsOn()
         {
             var service = Service(autoDuplicate: "Y", alias: "Y");

@@ -251,8 +251,8 @@ namespace AutoScan.BarcodeScanningCommon
         }
 
         /// <summary>
-        /// Copies go to temporary ".___" names first and are renamed only after every copy succeeds
-        /// and the source is deleted, so a half-finished run leaves no final-named images.
+        /// Copies go to temporary ".___" names first and are renamed only after every copy succeeds;
+        /// the source is deleted only after every rename, so a failed run keeps the scanned image.
         /// </summary>
         private void MultiBarcodeDuplicateToDecoded(ToBeDecodedFile successful, AutoScanFileNamer namer, IEnumerable<string> validBarcodes)
         {
@@ -277,16 +277,16 @@ namespace AutoScan.BarcodeScanningCommon
 
                 }
                 
-                successful.File.Delete();
-                if ( trimmedInfo.Exists )
-                    trimmedInfo.Delete();
-
                 foreach (var path in copiedPaths)
                 {
                     var fileinfo = fileSystem.FileInfo.New(Path.ChangeExtension(path,".___"));
                     fileinfo.MoveTo(path);
                     log.LogInformation( $"{successful.File.FullName} moved to {path}");
                 }
+
+                successful.File.Delete();
+                if ( trimmedInfo.Exists )
+                    trimmedInfo.Delete();
 
             }
             catch (Exception ex)
@@ -378,20 +378,27 @@ namespace AutoScan.BarcodeScanningCommon
         private void SingleBarcodeMoveToDecoded( ToBeDecodedFile decodedFile, string fileName )
         {
             // A null name does nothing, leaving the file where it is while it is still marked
-            // Completed.
+            // Completed; so does a failed move, which is logged.
             if (fileName != null)
             {
                 var destination = Path.Combine(config.DecodedFolder, fileName);
                 var trimmedName = AutoScanFileNamer.TrimmedName(decodedFile.File.FullName, decodedFile.DecodedResponse.PageNo);
-                if ( fileSystem.File.Exists(trimmedName))
+                try
                 {
-                    fileSystem.File.Move(trimmedName, destination);
-                    fileSystem.File.Delete(decodedFile.File.FullName);
-                }
-                else 
-                    decodedFile.File.MoveTo(destination);
+                    if ( fileSystem.File.Exists(trimmedName))
+                    {
+                        fileSystem.File.Move(trimmedName, destination);
+                        fileSystem.File.Delete(decodedFile.File.FullName);
+                    }
+                    else 
+                        decodedFile.File.MoveTo(destination);
                 
-                log.LogInformation($"{decodedFile.File.FullName} moved to {destination}");
+                    log.LogInformation($"{decodedFile.File.FullName} moved to {destination}");
+                }
+                catch (Exception ex)
+                {
+                    log.LogError($"Failed to move file {decodedFile.File.Name} to {destination} with {ex.Message}");
+                }
             }
         }
 
