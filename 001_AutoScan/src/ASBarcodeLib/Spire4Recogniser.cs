@@ -258,11 +258,11 @@ namespace ASBarcodeLib {
         var b = BarcodeScanner.Scan(bmp);
         if (b.Length > 0) barcodes.Add("All", b);
       } else
-        foreach (var substrate in barcodeTypes) {
+        foreach (var barcodeType in barcodeTypes) {
           bmp.Position = 0;
-          var b = BarcodeScanner.Scan(bmp, substrate, false);
+          var b = BarcodeScanner.Scan(bmp, barcodeType, false);
           // Type names are used as keys, so each type is listed only once.
-          if (b.Length > 0) barcodes.Add(substrate.ToString(), b);
+          if (b.Length > 0) barcodes.Add(barcodeType.ToString(), b);
         }
       return barcodes;
     }
@@ -289,14 +289,14 @@ namespace ASBarcodeLib {
       var left = 0;
       var right = source.Width - 1;
 
-      // Returns true for dark pixels (average below 250), despite its name.
-      bool isWhite(Color c) => (int)((c.R + c.G + c.B) / 3) < 250;
+      // Returns true for dark pixels (average below 250).
+      bool isDark(Color c) => (int)((c.R + c.G + c.B) / 3) < 250;
 
       var found = false;
       for (int y = 0; y < source.Height && !found; y++) {
         var black = 0;
         for (int x = 0; x < source.Width; x++) {
-          if (isWhite(source.GetPixel(x, y))) {
+          if (isDark(source.GetPixel(x, y))) {
             black++;
             // An edge needs more than threshold dark pixels in a row, with no light pixel between
             // them.
@@ -314,7 +314,7 @@ namespace ASBarcodeLib {
       for (int y = source.Height - 1; y >= top && !found; y--) {
         var black = 0;
         for (int x = 0; x < source.Width; x++) {
-          if (isWhite(source.GetPixel(x, y))) {
+          if (isDark(source.GetPixel(x, y))) {
             black++;
             if (black > threshold) {
               bottom = y;
@@ -329,7 +329,7 @@ namespace ASBarcodeLib {
       for (int x = 0; x < source.Width && !found; x++) {
         var black = 0;
         for (int y = top; y <= bottom; y++) {
-          if (isWhite(source.GetPixel(x, y))) {
+          if (isDark(source.GetPixel(x, y))) {
             black++;
             if (black > threshold) {
               left = x;
@@ -344,7 +344,7 @@ namespace ASBarcodeLib {
       for (int x = source.Width - 1; x >= left && !found; x--) {
         var black = 0;
         for (int y = top; y <= bottom; y++) {
-          if (isWhite(source.GetPixel(x, y))) {
+          if (isDark(source.GetPixel(x, y))) {
             black++;
             if (black > threshold) {
               right = x;

@@ -15,21 +15,21 @@ namespace AutoScan.Plugin.Spire4 {
     // Finds the edges for all four directions
     private static (int top, int bottom, int left, int right) FindEdges(Bitmap source, int threshold) {
       // Helper to determine if a color is dark enough to count as content
-      bool IsWhite(Color c) => ((c.R + c.G + c.B) / 3) < 250;
+      bool IsDark(Color c) => ((c.R + c.G + c.B) / 3) < 250;
 
       // Find top edge by scanning each row
-      int top = FindEdge(threshold, source.Height, y => GetRowPixels(source, y), IsWhite);
+      int top = FindEdge(threshold, source.Height, y => GetRowPixels(source, y), IsDark);
 
       // Find bottom edge by scanning each row from the bottom up
       int bottom = source.Height - 1 - FindEdge(threshold, source.Height,
-        y => GetRowPixels(source, source.Height - 1 - y), IsWhite);
+        y => GetRowPixels(source, source.Height - 1 - y), IsDark);
 
       // Find left edge by scanning each column
-      int left = FindEdge(threshold, source.Width, x => GetColumnPixels(source, x), IsWhite);
+      int left = FindEdge(threshold, source.Width, x => GetColumnPixels(source, x), IsDark);
 
       // Find right edge by scanning each column from the right
       int right = source.Width - 1 - FindEdge(threshold, source.Width,
-        x => GetColumnPixels(source, source.Width - 1 - x), IsWhite);
+        x => GetColumnPixels(source, source.Width - 1 - x), IsDark);
 
       return (top, bottom, left, right);
     }
