@@ -21,14 +21,14 @@ namespace ASBarcodeLib {
     /// </summary>
     public static IEnumerable<BarCodeType> BarcodeTypesFromBCEX(ulong BarcodeOptions) {
       var list = new List<BarCodeType>();
-      if ((BarcodeOptions & (ulong)0x80000000) != 0) list.Add(BarCodeType.Codabar);
-      if ((BarcodeOptions & (ulong)0x40000000) != 0) list.Add(BarCodeType.Code39);
+      if ((BarcodeOptions & 0x80000000) != 0) list.Add(BarCodeType.Codabar);
+      if ((BarcodeOptions & 0x40000000) != 0) list.Add(BarCodeType.Code39);
       // One flag turns on two types, so the result can hold more entries than flags set.
-      if ((BarcodeOptions & (ulong)0x20000000) != 0) {
+      if ((BarcodeOptions & 0x20000000) != 0) {
         list.Add(BarCodeType.Code25);
         list.Add(BarCodeType.Interleaved25);
       }
-      if ((BarcodeOptions & (ulong)0x10000000) != 0) list.Add(BarCodeType.Code128);
+      if ((BarcodeOptions & 0x10000000) != 0) list.Add(BarCodeType.Code128);
       return list.Count > 0 ? list : null;
     }
     enum ResponseCodes { Ok, FileNotFound, DimensionsBeyondImageRange, NoBarcodesFound, BarcodeException }
@@ -218,14 +218,13 @@ namespace ASBarcodeLib {
       return barcodes;
     }
     static long GetCompressionValue(PixelFormat format) {
-      // Matches PixelFormat.Format1bppIndexed and PixelFormat.Format16bppGrayScale.
-      switch ((int)format) {
+      switch (format) {
         // 1bit, 16bit greyscale
-        case 0x00030101:
-        case 0x00101004:
-          return 4; // CCITT4 - Group 4 fax encoding
+        case PixelFormat.Format1bppIndexed:
+        case PixelFormat.Format16bppGrayScale:
+          return (long)EncoderValue.CompressionCCITT4; // Group 4 fax encoding
         default:
-          return 2; // LZW
+          return (long)EncoderValue.CompressionLZW;
       }
     }
 
@@ -290,7 +289,7 @@ namespace ASBarcodeLib {
       var right = source.Width - 1;
 
       // Returns true for dark pixels (average below 250).
-      bool isDark(Color c) => (int)((c.R + c.G + c.B) / 3) < 250;
+      bool isDark(Color c) => (c.R + c.G + c.B) / 3 < 250;
 
       var found = false;
       for (int y = 0; y < source.Height && !found; y++) {
