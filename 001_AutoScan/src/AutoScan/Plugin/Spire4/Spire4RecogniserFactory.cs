@@ -3,6 +3,7 @@ using System.Drawing;
 using AutoScan.BarcodeScanningCommon;
 using Spire.Barcode;
 using System.Linq;
+using System.Collections.Generic;
 using ASBarcodeLib;
 
 namespace AutoScan.Plugin.Spire4 {
@@ -20,7 +21,7 @@ namespace AutoScan.Plugin.Spire4 {
       TranslateToLocal(region, rotationAngle, BarcodeFlags, out bool rotated, out Rectangle localRegion, out var barcodeTypes);
       try {
         int docHeight = 0;
-        System.Collections.Generic.Dictionary<string, string[]> decodes = null;
+        Dictionary<string, string[]> decodes = null;
         if (imageStream==null)
           decodes = Spire4Recogniser.DecodeImage(fileName, pageNo, localRegion, ref rotationAngle, ref docHeight, barcodeTypes);
         else {
@@ -39,7 +40,7 @@ namespace AutoScan.Plugin.Spire4 {
         return new BarcodeDecodeResponse() { ErrorMessage = e.Message, Ok = false };
       }
     }
-    static BarcodeDecodeResponse DecodedResult(bool rotated, System.Collections.Generic.Dictionary<string, string[]> decodes) {
+    static BarcodeDecodeResponse DecodedResult(bool rotated, Dictionary<string, string[]> decodes) {
       var result = new BarcodeDecodeResponse();
       // Ok is true when any type key exists; only types that found a barcode have one.
       result.Ok = (decodes != null && decodes.Any());
@@ -49,7 +50,7 @@ namespace AutoScan.Plugin.Spire4 {
       return result;
     }
 
-    static void TranslateToLocal(ImageRegion region, int rotationAngle, ulong BarcodeFlags, out bool rotated, out Rectangle localRegion, out System.Collections.Generic.IEnumerable<BarCodeType> barcodeTypes) {
+    static void TranslateToLocal(ImageRegion region, int rotationAngle, ulong BarcodeFlags, out bool rotated, out Rectangle localRegion, out IEnumerable<BarCodeType> barcodeTypes) {
       // Only angles strictly between 45 and 135 count as rotated.
       rotated = (rotationAngle > 45) && (rotationAngle < 135);
       localRegion = new Rectangle(region.X, region.Y, region.Width, region.Height);
