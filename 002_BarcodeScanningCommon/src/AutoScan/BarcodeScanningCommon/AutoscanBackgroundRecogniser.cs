@@ -47,19 +47,19 @@ namespace AutoScan.BarcodeScanningCommon
 
         public bool LowLevelExists => fileSystem.Directory.Exists(config.LowLevelFolder);
 
-        public BarcodeDecodeResponse DecodeFile(ToBeDecodedFile toScanfile)
+        public BarcodeDecodeResponse DecodeFile(ToBeDecodedFile toScanFile)
         {
             var request = new BarcodeDecodeRequest
             {
-                FileName = toScanfile.File.FullName,
-                RotationAngle = RotationAngleFromFileName( toScanfile.File.Name ),
+                FileName = toScanFile.File.FullName,
+                RotationAngle = RotationAngleFromFileName( toScanFile.File.Name ),
                 BarcodeFlags = config.BarcodeTypesCode
             };
 
             // The attempt count rises before decoding, so a decoder that keeps throwing still
             // pushes the file towards the limit checked in MoveUnprocessed.
-            toScanfile.Status = FileStatus.Scanning;
-            toScanfile.DecodeAttempts++;
+            toScanFile.Status = FileStatus.Scanning;
+            toScanFile.DecodeAttempts++;
             var decodedResponse = decoder.Decode(request);
             // A null response is replaced by an empty one with Ok false, so the file is treated as
             // a failed scan rather than throwing.
@@ -68,10 +68,10 @@ namespace AutoScan.BarcodeScanningCommon
 
             if ( !decodedResponse.Ok )
             {
-                toScanfile.Status = FileStatus.ScanFailed;
+                toScanFile.Status = FileStatus.ScanFailed;
                 // After the replacement above the response is never null, so the message is either
                 // the no-barcode note or empty; MoveFailed supplies a default for empty.
-                toScanfile.ReasonMessage = decodedResponse == null 
+                toScanFile.ReasonMessage = decodedResponse == null 
                     ? " Decoded failed to respond to request." 
                     : decodedResponse.BarcodeCount == 0
                         ? " No acceptable barcode barcodes found."
@@ -81,9 +81,9 @@ namespace AutoScan.BarcodeScanningCommon
             {
                 // Only successful responses are kept on the file, and that is what removes it from
                 // SortedFilesToScan.
-                decodedResponse.FileName = toScanfile.File.FullName;
-                toScanfile.DecodedResponse = decodedResponse;
-                toScanfile.Status = FileStatus.ScanSuccess;
+                decodedResponse.FileName = toScanFile.File.FullName;
+                toScanFile.DecodedResponse = decodedResponse;
+                toScanFile.Status = FileStatus.ScanSuccess;
             }
             
             return decodedResponse;
@@ -193,9 +193,9 @@ namespace AutoScan.BarcodeScanningCommon
         {
             foreach (var b in barcodes)
             {
-                var nameb = namer.AsaNameFor(b);
-                var pathb = Path.Combine(config.DecodedFolder, nameb);
-                action.Invoke(pathb);
+                var aliasName = namer.AsaNameFor(b);
+                var aliasPath = Path.Combine(config.DecodedFolder, aliasName);
+                action.Invoke(aliasPath);
             }
         }
 
@@ -439,12 +439,12 @@ namespace AutoScan.BarcodeScanningCommon
                 log.LogInformation($"{failed.File.FullName} moved to problems: {reason}");
                 failed.Status = FileStatus.Completed;
             }
-            catch (Exception utpEx)
+            catch (Exception ex)
             {
                 // The new status keeps the file out of MoveFailed, so a failing move is not
                 // retried.
                 failed.Status = FileStatus.HandlingException;
-                failed.ReasonMessage = "Move to Problems Folder caused:" + utpEx.Message;
+                failed.ReasonMessage = "Move to Problems Folder caused:" + ex.Message;
                 log.LogError( $"{failed.File.FullName} {failed.ReasonMessage}");
             }
         }

@@ -5,7 +5,7 @@ namespace AutoScan.BarcodeScanningCommon
     public interface IAutoscanBackgroundRecogniser
     {
         IEnumerable<ToBeDecodedFile> ReadyToScan();
-        BarcodeDecodeResponse DecodeFile(ToBeDecodedFile toScanfile);
+        BarcodeDecodeResponse DecodeFile(ToBeDecodedFile toScanFile);
         void MoveCompletedImages();
         void MoveFailed();
         void MoveUnprocessed();
