@@ -19,7 +19,7 @@ namespace AutoScan.BarcodeScanningCommon
         private const int AliasImagesId = 30;
         private const int DigitsRangeId = 13;
         private const string LowLevelSubFolder = "lowlevel";
-        private const int BarcodeTypes = 15;
+        private const int BarcodeTypesId = 15;
         private const int LowDocumentTypeId = 200;
         private const int HighDocumentTypeId = 1000;
 
@@ -203,13 +203,13 @@ namespace AutoScan.BarcodeScanningCommon
             {
                 var digits = ValueForRowId( DigitsRangeId ).Split(',');
                 if (digits.Length < 2) return 32;
-                return Int32.TryParse( digits[1].Trim(), out int minValue) ? minValue : 32;
+                return Int32.TryParse( digits[1].Trim(), out int maxValue) ? maxValue : 32;
             }
         }
         
         private ulong GetBarTypesCode()
         {
-            var value = ValueForRowId(BarcodeTypes);
+            var value = ValueForRowId(BarcodeTypesId);
             // An unparseable or missing value gives 0.
             return UInt64.TryParse(value, out ulong num) ? num : 0UL;
         }
@@ -225,7 +225,7 @@ namespace AutoScan.BarcodeScanningCommon
             if (string.IsNullOrEmpty(path)) return string.Empty;
             // Adding a trailing separator makes GetDirectoryName return the folder itself rather
             // than its parent.
-            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString() ?? "")) path = $"{path}{Path.DirectorySeparatorChar}";
+            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString())) path = $"{path}{Path.DirectorySeparatorChar}";
             return Path.GetDirectoryName(path) ?? string.Empty;
         }
 
