@@ -37,7 +37,7 @@ namespace AutoScan.Tests
         public void APluginFileThatIsNoAssemblyShowsInTheErrorsAndTheNextPluginIsHandedOut()
         {
             // Start from an empty loader, so that the failed plug-in is the first one recorded.
-            typeof(RecogniserLoader).GetProperty("Recognizers", BindingFlags.NonPublic | BindingFlags.Static)
+            typeof(RecogniserLoader).GetProperty("Plugins", BindingFlags.NonPublic | BindingFlags.Static)
                 .SetValue(null, new List<PluginInformation>());
             var folder = Pages.TempFolder();
             File.WriteAllText(Path.Combine(folder, "Autoscan.Plugin.Broken.dll"), "not an assembly");

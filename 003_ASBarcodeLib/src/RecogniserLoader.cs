@@ -16,13 +16,13 @@ namespace ASBarcodeLib
         {
             RecognizerPath = path;
 
-            if (!Directory.Exists(path)) return Recognizers;
+            if (!Directory.Exists(path)) return Plugins;
 
-            var uniqueRecognizers = Directory.GetFiles(path, "Autoscan.Plugin.*.dll");
-            foreach (var dllFile in uniqueRecognizers)
+            var pluginFiles = Directory.GetFiles(path, "Autoscan.Plugin.*.dll");
+            foreach (var dllFile in pluginFiles)
             {
                 // if the file is already loaded, skip it
-                if (Recognizers.Any(r => r.PluginName.Equals(Path.GetFileNameWithoutExtension(dllFile), StringComparison.InvariantCultureIgnoreCase))) continue;
+                if (Plugins.Any(r => r.PluginName.Equals(Path.GetFileNameWithoutExtension(dllFile), StringComparison.InvariantCultureIgnoreCase))) continue;
 
                 var pluginInfo = new PluginInformation { PluginName = Path.GetFileNameWithoutExtension(dllFile) };
 
@@ -37,7 +37,7 @@ namespace ASBarcodeLib
                     if (types.Count > 0)
                     {
                         foreach (var type in types) pluginInfo.Recognizers.Add((IRecognizer)Activator.CreateInstance(type));
-                        Recognizers.Add(pluginInfo);
+                        Plugins.Add(pluginInfo);
                     }
                 }
                 catch (ReflectionTypeLoadException ex)
@@ -45,18 +45,18 @@ namespace ASBarcodeLib
                     pluginInfo.PluginErrorMessage = String.Join(",", ex.LoaderExceptions.Select(e => e.Message).ToArray());
                     // Failed plugins are still recorded, which also blocks a later retry of the
                     // same file name.
-                    Recognizers.Add(pluginInfo);
+                    Plugins.Add(pluginInfo);
                 }
                 catch (Exception ex)
                 {
                     pluginInfo.PluginErrorMessage = ex.Message;
-                    Recognizers.Add(pluginInfo);
+                    Plugins.Add(pluginInfo);
                 }
             }
-            return Recognizers;
+            return Plugins;
         }
 
-        private static List<PluginInformation> Recognizers { get; set; } = new List<PluginInformation>();
+        private static List<PluginInformation> Plugins { get; set; } = new List<PluginInformation>();
 
         public static string RecognizerPath { get; set; } = String.Empty;
 
@@ -68,7 +68,7 @@ namespace ASBarcodeLib
         {
             // Any earlier load, even one holding only failed plugins, makes this return null
             // instead of the list and skips the path argument.
-            if (Recognizers.Count > 0) return null;
+            if (Plugins.Count > 0) return null;
 
             if (String.IsNullOrEmpty(path)) path = AppDomain.CurrentDomain.BaseDirectory;
             return LoadRecogniserPlugins(path);
@@ -80,7 +80,7 @@ namespace ASBarcodeLib
         public static IEnumerable<string> ListRecognizers()
         {
             InitPlugins();
-            var recognizers = Recognizers.SelectMany(r => r.Recognizers).Select(p => p.GetType().FullName).ToArray();
+            var recognizers = Plugins.SelectMany(r => r.Recognizers).Select(p => p.GetType().FullName).ToArray();
             return recognizers;
         }
 
@@ -92,7 +92,7 @@ namespace ASBarcodeLib
             InitPlugins();
             // Successful plugins are left out by testing whether the error message has any
             // characters.
-            var messages = Recognizers.Where(r => r.PluginErrorMessage.Any())
+            var messages = Plugins.Where(r => r.PluginErrorMessage.Any())
                 .Select(r => r.PluginName + ": " + r.PluginErrorMessage);
 
             return messages;
@@ -117,8 +117,8 @@ namespace ASBarcodeLib
             InitPlugins();
             IEnumerable<PluginInformation> plugins = null;
 
-            if (!String.IsNullOrEmpty(pluginName)) plugins = Recognizers.Where(r => r.PluginName == pluginName);
-            else plugins = Recognizers;
+            if (!String.IsNullOrEmpty(pluginName)) plugins = Plugins.Where(r => r.PluginName == pluginName);
+            else plugins = Plugins;
 
             // With no recognizer name this picks the first recognizer of the matching plugins, in
             // load order.
